@@ -75,7 +75,7 @@ internal sealed class KioskoForm : Form {
         FormClosing += (sender, e) => { if (!exitApproved && e.CloseReason == CloseReason.UserClosing) { e.Cancel=true; RequestExit(); } };
     }
     private bool Allowed(string url) {
-        Uri result; return Uri.TryCreate(url, UriKind.Absolute, out result) && result.Scheme == "https" && result.Host == "www.sysafen.net" && result.Port == 443 && result.AbsolutePath.StartsWith("/cloud/kiosko/", StringComparison.Ordinal);
+        Uri result, cloud = new Uri(settings.CloudUrl); return Uri.TryCreate(url, UriKind.Absolute, out result) && result.Scheme == cloud.Scheme && result.Host == cloud.Host && result.Port == cloud.Port && result.AbsolutePath.StartsWith(cloud.AbsolutePath, StringComparison.Ordinal);
     }
     private bool SetHost(string host) {
         if (!System.Text.RegularExpressions.Regex.IsMatch(host, "^[a-zA-Z0-9](?:[a-zA-Z0-9.-]{0,251}[a-zA-Z0-9])?$")) return false;
@@ -96,7 +96,7 @@ internal sealed class KioskoForm : Form {
     private bool IgnoreNavigationCompletion(ulong id,bool success,CoreWebView2WebErrorStatus status) {
         return connectingCloud || id != currentNavigationId || (!success && status == CoreWebView2WebErrorStatus.OperationCanceled);
     }
-    private string CloudNavigationUrl(){ return "https://www.sysafen.net/cloud/kiosko/?lang="+settings.Language+"&reload="+Guid.NewGuid().ToString("N"); }
+    private string CloudNavigationUrl(){ return settings.CloudUrl+"?lang="+settings.Language+"&reload="+Guid.NewGuid().ToString("N"); }
     private void ShutdownApproved() {
         exitApproved=true;
         browser.Dispose();
@@ -256,10 +256,10 @@ internal sealed class KioskoForm : Form {
     private async Task ConnectCloud(bool reconnect=false) {
         CoreWebView2CookieManager manager=browser.CoreWebView2.CookieManager;browserBinding="";
         System.Net.CookieContainer cookies=new System.Net.CookieContainer();
-        foreach(CoreWebView2Cookie cookie in await manager.GetCookiesAsync("https://www.sysafen.net/cloud/kiosko/")) {
-            if(cookie.Name=="cydevex_cloud" && cookie.Path=="/cloud/kiosko/" && cookie.Domain.TrimStart('.')=="www.sysafen.net"){Cookie netCookie=new Cookie(cookie.Name,cookie.Value,cookie.Path){Secure=cookie.IsSecure,HttpOnly=cookie.IsHttpOnly};cookies.Add(new Uri("https://www.sysafen.net/cloud/kiosko/"),netCookie);}
+        foreach(CoreWebView2Cookie cookie in await manager.GetCookiesAsync(settings.CloudUrl)) {
+            if(cookie.Name=="cydevex_cloud" && cookie.Path=="/cloud/kiosko/" && cookie.Domain.TrimStart('.')==new Uri(settings.CloudUrl).Host){Cookie netCookie=new Cookie(cookie.Name,cookie.Value,cookie.Path){Secure=cookie.IsSecure,HttpOnly=cookie.IsHttpOnly};cookies.Add(new Uri(settings.CloudUrl),netCookie);}
         }
-        Dictionary<string,object> session=await Task.Run(delegate { return JsonRequest("https://www.sysafen.net/cloud/kiosko/api.php?action=session",cookies,null); });
+        Dictionary<string,object> session=await Task.Run(delegate { return JsonRequest(settings.CloudUrl+"api.php?action=session",cookies,null); });
         bool authenticated=session.ContainsKey("authenticated")&&(bool)session["authenticated"];
         if(authenticated && !string.IsNullOrEmpty(settings.CloudPassword)) {
             if(!session.ContainsKey("identity")||session["identity"]==null) throw new InvalidOperationException();
@@ -273,24 +273,24 @@ internal sealed class KioskoForm : Form {
             if(string.IsNullOrEmpty(settings.CloudPassword))throw new InvalidOperationException();
             password=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.CloudPassword),null,DataProtectionScope.CurrentUser));
             string body=new JavaScriptSerializer().Serialize(new{csrf=Convert.ToString(session["csrf"]),user=settings.CloudUser,password=password,nif=settings.CloudNif,local=int.Parse(settings.CloudLocal)});
-            session=await Task.Run(delegate { return JsonRequest("https://www.sysafen.net/cloud/kiosko/api.php?action=login",cookies,body); }); password=null;body=null;
+            session=await Task.Run(delegate { return JsonRequest(settings.CloudUrl+"api.php?action=login",cookies,body); }); password=null;body=null;
         }
         if(settings.PayByCard && string.IsNullOrEmpty(settings.ConnectorKey)) throw new InvalidOperationException();
         if(!string.IsNullOrEmpty(settings.ConnectorKey)) {
             string user=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.CloudPassword),null,DataProtectionScope.CurrentUser));
             string connector=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.ConnectorKey),null,DataProtectionScope.CurrentUser));
             string registration=new JavaScriptSerializer().Serialize(new{csrf=Convert.ToString(session["csrf"]),user=settings.CloudUser,password=user,id=settings.Id,connector=connector,mode=settings.CardPaymentMode,card=settings.PayByCard});
-            Dictionary<string,object> result=await Task.Run(delegate { return JsonRequest("https://www.sysafen.net/cloud/kiosko/api.php?action=connector-register",cookies,registration); });
+            Dictionary<string,object> result=await Task.Run(delegate { return JsonRequest(settings.CloudUrl+"api.php?action=connector-register",cookies,registration); });
             if(!result.ContainsKey("browserBinding")) throw new InvalidOperationException();
             browserBinding=Convert.ToString(result["browserBinding"]);user=null;connector=null;registration=null;
         }
         // WebView2 needs its own copy of the cookie. Replace only this kiosko cookie.
-        var existingCookies=await manager.GetCookiesAsync("https://www.sysafen.net/cloud/kiosko/");
+        var existingCookies=await manager.GetCookiesAsync(settings.CloudUrl);
         foreach(CoreWebView2Cookie current in existingCookies) if(current.Name=="cydevex_cloud")manager.DeleteCookie(current);
-        foreach(Cookie current in cookies.GetCookies(new Uri("https://www.sysafen.net/cloud/kiosko/"))) if(current.Name=="cydevex_cloud"){CoreWebView2Cookie webCookie=manager.CreateCookie(current.Name,current.Value,current.Domain,current.Path);webCookie.IsSecure=true;webCookie.IsHttpOnly=true;manager.AddOrUpdateCookie(webCookie);} 
+        foreach(Cookie current in cookies.GetCookies(new Uri(settings.CloudUrl))) if(current.Name=="cydevex_cloud"){CoreWebView2Cookie webCookie=manager.CreateCookie(current.Name,current.Value,current.Domain,current.Path);webCookie.IsSecure=true;webCookie.IsHttpOnly=true;manager.AddOrUpdateCookie(webCookie);} 
         // Verify before navigation.
-        Cookie expected=cookies.GetCookies(new Uri("https://www.sysafen.net/cloud/kiosko/"))["cydevex_cloud"];bool synchronized=false;
-        foreach(CoreWebView2Cookie current in await manager.GetCookiesAsync("https://www.sysafen.net/cloud/kiosko/"))
+        Cookie expected=cookies.GetCookies(new Uri(settings.CloudUrl))["cydevex_cloud"];bool synchronized=false;
+        foreach(CoreWebView2Cookie current in await manager.GetCookiesAsync(settings.CloudUrl))
             if(expected!=null&&current.Name==expected.Name&&current.Path==expected.Path&&current.Value==expected.Value) synchronized=true;
         if(!synchronized) throw new InvalidOperationException("Cloud session synchronization failed");
     }

@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 sealed class KioskoSettings {
-  internal string Server, Id, DeviceToken, Printer, PrintMode, CloudUser, CloudNif, CloudLocal, CloudPassword, ConnectorKey, Language;
+  internal string Server, Id, DeviceToken, Printer, PrintMode, CloudUser, CloudNif, CloudLocal, CloudPassword, ConnectorKey, Language, CloudUrl;
   internal int PaperWidth;
   internal bool PayAtCounter, PayByCard;
   internal string CardPaymentMode;
@@ -26,7 +26,7 @@ sealed class KioskoSettings {
     Folder = AppDomain.CurrentDomain.BaseDirectory;
     // Defaults that stay in place when the file or a key is missing or holds an invalid value.
     Server = ""; Id = Guid.NewGuid().ToString("N"); CardPaymentMode = ""; DeviceToken = ""; Printer = ""; PaperWidth = 80; PrintMode = "ask";
-    CloudUser=""; CloudNif=""; CloudLocal="0"; CloudPassword=""; ConnectorKey="";
+    CloudUser=""; CloudNif=""; CloudLocal="0"; CloudPassword=""; ConnectorKey=""; CloudUrl="https://www.sysafen.net/cloud/kiosko/";
     CustomTexts = new[] { "PREPARADO A TU GUSTO", "MADE YOUR WAY", "¿Qué te apetece hoy?", "What would you like today?", "Elige · Pide · Disfruta", "Choose · Order · Enjoy" };
     Language = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es" ? "es" : "en";
     string file = Path.Combine(Folder, "kiosko.ini");
@@ -54,6 +54,7 @@ sealed class KioskoSettings {
         else if (key == "cloud_local") CloudLocal = value;
         else if (key == "cloud_password") CloudPassword = value;
         else if (key == "connector_key") ConnectorKey = value;
+        else if (key == "cloud_url") CloudUrl = value;
       }
     } else {
       // Only when no kiosko.ini exists is the server address read from server.txt.
@@ -64,7 +65,7 @@ sealed class KioskoSettings {
   internal void Save() {
     Directory.CreateDirectory(Folder);
     string file = Path.Combine(Folder, "kiosko.ini"), temp = file + ".tmp";
-    var lines = new List<string> { "[kiosko]", "connector_key=" + ConnectorKey, "cloud_password=" + CloudPassword, "cloud_user=" + CloudUser, "cloud_nif=" + CloudNif, "cloud_local=" + CloudLocal, "id=" + Id, "server=" + Server, "pay_at_counter=" + (PayAtCounter ? "1" : "0"), "pay_by_card=" + (PayByCard ? "1" : "0"), "card_payment_mode=" + CardPaymentMode, "language=" + Language, "device_token=" + DeviceToken, "printer=" + Printer, "paper_width=" + PaperWidth, "print_mode=" + PrintMode };
+    var lines = new List<string> { "[kiosko]", "connector_key=" + ConnectorKey, "cloud_password=" + CloudPassword, "cloud_user=" + CloudUser, "cloud_nif=" + CloudNif, "cloud_local=" + CloudLocal, "id=" + Id, "server=" + Server, "pay_at_counter=" + (PayAtCounter ? "1" : "0"), "pay_by_card=" + (PayByCard ? "1" : "0"), "card_payment_mode=" + CardPaymentMode, "language=" + Language, "device_token=" + DeviceToken, "printer=" + Printer, "paper_width=" + PaperWidth, "print_mode=" + PrintMode, "cloud_url=" + CloudUrl };
     // Line breaks would split a value across lines and corrupt the file, so they become spaces.
     for (int i = 0; i < TextKeys.Length; i++) lines.Add(TextKeys[i] + "=" + CustomTexts[i].Replace("\r", " ").Replace("\n", " "));
     // Writes to a temp file and then swaps it in, so a crash never leaves a half-written settings
