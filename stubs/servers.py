@@ -4,16 +4,20 @@
 Both listen on 127.0.0.1 only: the TPV server on port 4406 (the kiosk fixes that port), the cloud
 service on the port given by --cloud-port (the kiosk finds it through kiosko.ini's cloud_url).
 Staff, the cloud account, the card payment modes, the terminal's limit and the products come from
-tpv-data.json beside this file. Standard library only."""
+tpv-data.json beside this file; registered devices are kept in tpv-devices.json beside it, so that a
+saved kiosk configuration outlives a restart. Standard library only."""
 import argparse, base64, hashlib, hmac, html, json, os, re, secrets, threading, time, uuid
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-DATA = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "tpv-data.json"), encoding="utf-8"))
+HERE = os.path.dirname(os.path.abspath(__file__))
+DATA = json.load(open(os.path.join(HERE, "tpv-data.json"), encoding="utf-8"))
+DEVICES = os.path.join(HERE, "tpv-devices.json")
 GRANT_SECONDS = 600
 lock = threading.Lock()
-grants, devices, sessions, sales = {}, {}, {}, {}
+grants, sessions, sales = {}, {}, {}
+devices = json.load(open(DEVICES, encoding="utf-8")) if os.path.exists(DEVICES) else {}
 
 
 class Refused(Exception):
@@ -103,6 +107,8 @@ class TpvHandler(Handler):
                  "deviceToken": secrets.token_hex(16), "connectorKey": secrets.token_hex(32)}
         with lock:
             devices[device] = entry
+            with open(DEVICES, "w", encoding="utf-8") as file:
+                json.dump(devices, file)
         self.answer(200, {"deviceToken": entry["deviceToken"], "connectorKey": entry["connectorKey"]})
 
     def payment(self, query):

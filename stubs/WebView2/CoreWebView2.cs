@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
@@ -107,19 +106,18 @@ namespace Microsoft.Web.WebView2.Core {
       return environment;
     }
     public CoreWebView2WebResourceRequest CreateWebResourceRequest(string uri, string method, Stream postData, string headers) { return new CoreWebView2WebResourceRequest { Uri = uri, Method = method, Headers = headers }; }
-    internal async Task<CoreWebView2> CreatePage(Action<Bitmap> frame, int width, int height) {
+    internal async Task<CoreWebView2> CreatePage(int width, int height) {
       var ui = SynchronizationContext.Current;
-      var target = await Connection.Send("Target.createTarget", new { url = "about:blank" }).ConfigureAwait(false);
+      var target = await Connection.Send("Target.createTarget", new { url = "about:blank", newWindow = true }).ConfigureAwait(false);
       string targetId = (string)target["targetId"];
       string session = (string)(await Connection.Send("Target.attachToTarget", new { targetId, flatten = true }).ConfigureAwait(false))["sessionId"];
-      var page = new CoreWebView2(this, targetId, session, ui, frame);
+      var page = new CoreWebView2(this, targetId, session, ui);
       Connection.Sessions[session] = page.OnEvent;
       foreach (string domain in new[] { "Page", "Runtime", "Network" }) await page.Send(domain + ".enable", null).ConfigureAwait(false);
       await page.Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "*", resourceType = "Document", requestStage = "Request" } } }).ConfigureAwait(false);
       await page.Send("Runtime.addBinding", new { name = CoreWebView2.Binding }).ConfigureAwait(false);
       await page.Send("Page.addScriptToEvaluateOnNewDocument", new { source = CoreWebView2.Bridge }).ConfigureAwait(false);
-      page.Resize(width, height);
-      if (frame != null) page.Post("Page.startScreencast", new { format = "jpeg", quality = 85 });
+      page.Resize(width, height); page.Post("Page.bringToFront", null);
       return page;
     }
   }
@@ -130,7 +128,6 @@ namespace Microsoft.Web.WebView2.Core {
     internal const string Bridge = "(()=>{const b=window." + Binding + ",l=[];window.chrome=window.chrome||{};window.chrome.webview={postMessage:m=>b(String(m)),addEventListener:(t,f)=>{if(t==='message')l.push(f)},removeEventListener:(t,f)=>{const i=l.indexOf(f);if(i>=0)l.splice(i,1)},receive:d=>{for(const f of l.slice())f({data:d,source:window.chrome.webview})}};})()";
     readonly string target, session;
     readonly SynchronizationContext ui;
-    readonly Action<Bitmap> frame;
     ulong lastNavigation, openNavigation;
     string openRequest, pendingHeaders;
     bool committed, pendingNavigation;
@@ -145,8 +142,8 @@ namespace Microsoft.Web.WebView2.Core {
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested { add { } remove { } }
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested { add { } remove { } }
     public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting { add { } remove { } }
-    internal CoreWebView2(CoreWebView2Environment environment, string target, string session, SynchronizationContext ui, Action<Bitmap> frame) {
-      Environment = environment; this.target = target; this.session = session; this.ui = ui; this.frame = frame;
+    internal CoreWebView2(CoreWebView2Environment environment, string target, string session, SynchronizationContext ui) {
+      Environment = environment; this.target = target; this.session = session; this.ui = ui;
       Settings = new CoreWebView2Settings(); CookieManager = new CoreWebView2CookieManager(this);
     }
     internal Task<Dictionary<string, object>> Send(string method, object parameters) { return Environment.Connection.Send(method, parameters, session); }
@@ -203,10 +200,6 @@ namespace Microsoft.Web.WebView2.Core {
         case "Page.loadEventFired": OnUi(delegate { if (openNavigation != 0 && committed) Complete(openNavigation, true, CoreWebView2WebErrorStatus.Unknown); }); break;
         case "Runtime.bindingCalled":
           if ((string)data["name"] == Binding) OnUi(delegate { if (WebMessageReceived != null) WebMessageReceived(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)data["payload"])); });
-          break;
-        case "Page.screencastFrame":
-          Post("Page.screencastFrameAck", new { sessionId = data["sessionId"] });
-          using (var stream = new MemoryStream(Convert.FromBase64String((string)data["data"]))) { Bitmap image = new Bitmap(stream); OnUi(() => frame(image)); }
           break;
         case "Inspector.targetCrashed": case "Inspector.detached": OnUi(delegate { if (ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs()); }); break;
       }
