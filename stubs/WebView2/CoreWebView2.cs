@@ -113,7 +113,7 @@ namespace Microsoft.Web.WebView2.Core {
       string session = (string)(await Connection.Send("Target.attachToTarget", new { targetId, flatten = true }).ConfigureAwait(false))["sessionId"];
       var page = new CoreWebView2(this, targetId, session, ui);
       Connection.Sessions[session] = page.OnEvent;
-      foreach (string domain in new[] { "Page", "Runtime", "Network" }) await page.Send(domain + ".enable", null).ConfigureAwait(false);
+      foreach (string domain in new[] { "Page", "Runtime", "Network", "Inspector" }) await page.Send(domain + ".enable", null).ConfigureAwait(false);
       await page.Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "*", resourceType = "Document", requestStage = "Request" } } }).ConfigureAwait(false);
       await page.Send("Runtime.addBinding", new { name = CoreWebView2.Binding }).ConfigureAwait(false);
       await page.Send("Page.addScriptToEvaluateOnNewDocument", new { source = CoreWebView2.Bridge }).ConfigureAwait(false);
@@ -150,7 +150,7 @@ namespace Microsoft.Web.WebView2.Core {
     internal void Post(string method, object parameters) { Environment.Connection.Post(method, parameters, session); }
     void OnUi(Action action) { if (ui != null) ui.Post(delegate { action(); }, null); else action(); }
     internal void Resize(int width, int height) { Post("Emulation.setDeviceMetricsOverride", new { width = Math.Max(1, width), height = Math.Max(1, height), deviceScaleFactor = 1, mobile = false }); }
-    internal void Close() { Post("Target.closeTarget", new { targetId = target }); }
+    internal void Close() { Action<string, Dictionary<string, object>> handler; Environment.Connection.Sessions.TryRemove(session, out handler); Environment.Connection.Post("Target.closeTarget", new { targetId = target }, null); }
 
     public async Task<string> ExecuteScriptAsync(string script) {
       var result = await Send("Runtime.evaluate", new { expression = script, awaitPromise = true, returnByValue = true });
@@ -201,7 +201,7 @@ namespace Microsoft.Web.WebView2.Core {
         case "Runtime.bindingCalled":
           if ((string)data["name"] == Binding) OnUi(delegate { if (WebMessageReceived != null) WebMessageReceived(this, new CoreWebView2WebMessageReceivedEventArgs(Source, (string)data["payload"])); });
           break;
-        case "Inspector.targetCrashed": case "Inspector.detached": OnUi(delegate { if (ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs()); }); break;
+        case "Inspector.targetCrashed": OnUi(delegate { if (ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs()); }); break;
       }
     }
     void Paused(Dictionary<string, object> data) {
