@@ -160,9 +160,8 @@ namespace Microsoft.Web.WebView2.Core {
     public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string script) { return Convert.ToString((await Send("Page.addScriptToEvaluateOnNewDocument", new { source = script }))["identifier"]); }
     public async Task<string> CallDevToolsProtocolMethodAsync(string method, string parameters) { return DevToolsConnection.Json.Serialize(await Send(method, DevToolsConnection.Json.DeserializeObject(parameters))); }
     public void PostWebMessageAsJson(string json) { Post("Runtime.evaluate", new { expression = "window.chrome&&window.chrome.webview&&window.chrome.webview.receive(" + json + ")" }); }
-    public void Navigate(string uri) { Post("Page.navigate", new { url = uri }); }
     /// <summary>The request's headers go with the next top-level request, the one this navigation makes.</summary>
-    public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest request) { pendingHeaders = request.Headers; pendingNavigation = true; Navigate(request.Uri); }
+    public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest request) { pendingHeaders = request.Headers; pendingNavigation = true; Post("Page.navigate", new { url = request.Uri }); }
     public async void NavigateToString(string html) {
       ulong id = ++lastNavigation; Cancel();
       var starting = new CoreWebView2NavigationStartingEventArgs("about:blank", id); if (NavigationStarting != null) NavigationStarting(this, starting);
