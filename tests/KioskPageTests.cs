@@ -34,15 +34,14 @@ public sealed class KioskFixture : IDisposable {
     Page("document.getElementById('tagline')&&document.getElementById('tagline').textContent", 60);
   }
   /// <summary>Runs a script on the kiosk page until it gives a value, and returns that value as JSON.</summary>
-  internal string Page(string script, int seconds = 30) {
-    return Ui.Run(async () => {
-      await Ui.Until(() => Browser.Visible, seconds);
-      for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; await Task.Delay(200)) {
-        string value = await Browser.CoreWebView2.ExecuteScriptAsync(script);
-        if (value != "null" && value != "\"\"" && value != "false") return value;
-      }
-      throw new TimeoutException(script);
-    });
+  internal string Page(string script, int seconds = 30) { return Ui.Run(() => Page(Browser, script, seconds)); }
+  internal static async Task<string> Page(WebView2 browser, string script, int seconds) {
+    await Ui.Until(() => browser.Visible && browser.CoreWebView2 != null, seconds);
+    for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; await Task.Delay(200)) {
+      string value = await browser.CoreWebView2.ExecuteScriptAsync(script);
+      if (value != "null" && value != "\"\"" && value != "false") return value;
+    }
+    throw new TimeoutException(script);
   }
   public void Dispose() { Ui.Run(() => { Form.Dispose(); return Task.FromResult(true); }); }
 }
@@ -95,6 +94,16 @@ public class KioskPageTests : IClassFixture<KioskFixture> {
     });
     File.WriteAllText(Path.Combine(Ui.Folder, "kiosko.ini"), kiosk.Saved);
     Assert.Contains("HTTP 401", text);
+  }
+
+  [Fact]
+  public void PageWithoutTheBindingShowsTheSignInFormWithTheCloudFields() {
+    kiosk.Page("(()=>{location.reload();return true;})()");
+    string fields = Json(kiosk.Page("document.getElementById('signin')&&document.getElementById('user').value&&['user','nif','local'].map(id=>document.getElementById(id).value).join('|')", 60));
+    // Staff reconnect the kiosk from administration, as they would.
+    Ui.Run(async () => { Ui.Key(kiosk.Form, Keys.Control | Keys.Shift | Keys.F12); Assert.Null(await Ui.Login("127.0.0.1", "1", "1234")); await AdministrationTests.Administer(dialog => { }); return true; });
+    kiosk.Page("document.getElementById('tagline')&&document.getElementById('tagline').textContent", 60);
+    Assert.Equal("kiosko@example.com|B12345678|3", fields);
   }
 
   [Fact]
