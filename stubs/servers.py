@@ -30,6 +30,10 @@ def signature(key, *parts):
     return hmac.new(key.encode(), "|".join(str(part) for part in parts).encode(), hashlib.sha256).hexdigest()
 
 
+def document_key(sale):
+    return hashlib.sha256(("document|" + sale).encode()).hexdigest()
+
+
 def live_grant(grant):
     with lock:
         if grants.get(grant, 0) < time.time():
@@ -254,7 +258,7 @@ class CloudHandler(Handler):
             sales[sale] = {"amount": sum(prices[item] for item in items), "kind": kind, "paid": False, "device": session.get("device")}
         answer = {"sale": sale, "amount": sales[sale]["amount"], "ticket": {"sale": sale, "amount": sales[sale]["amount"]}}
         if kind == "counter":
-            answer["documentKey"] = hashlib.sha256(("document|" + sale).encode()).hexdigest()
+            answer["documentKey"] = document_key(sale)
         return answer
 
     def action_confirm(self, session, body):
@@ -266,7 +270,7 @@ class CloudHandler(Handler):
                 or attestation["amount"] != sale["amount"] or not hmac.compare_digest(expected, attestation["signature"]):
             raise Refused(403, "payment not attested")
         sale["paid"] = True
-        return {"documentKey": hashlib.sha256(("document|" + body["sale"]).encode()).hexdigest()}
+        return {"documentKey": document_key(body["sale"])}
 
     def page(self, query):
         key, session = self.session()

@@ -19,8 +19,9 @@ public class AdministrationTests {
     Ui.Button(dialog, "Guardar y conectar").PerformClick();
     await Ui.Until(() => dialog.IsDisposed || !dialog.Visible, 60);
   }
+  static CheckBox CardBox(Form dialog) { return Ui.Find<CheckBox>(dialog, box => box.Text == "Permitir pago con tarjeta (Comercia Payments)"); }
   internal static void Card(Form dialog) {
-    Ui.Find<CheckBox>(dialog, box => box.Text == "Permitir pago con tarjeta (Comercia Payments)").Checked = true;
+    CardBox(dialog).Checked = true;
     Ui.Find<ComboBox>(dialog, box => box.Top == 185).SelectedIndex = 1;
   }
 
@@ -94,9 +95,9 @@ public class AdministrationTests {
         TextBox host = Ui.Find<TextBox>(dialog, box => box.Top == 55), local = dialog.Controls.OfType<TextBox>().Last();
         Func<Task<string>> save = () => { Task<string> text = Ui.Later(async () => { string message = await Ui.Until(Ui.Message); Ui.CloseMessage(); await Ui.Until(() => dialog.Enabled); return message; }); Ui.Button(dialog, "Guardar y conectar").PerformClick(); return text; };
         local.Text = "128"; string badLocal = await save();
-        local.Text = "3"; Ui.Find<CheckBox>(dialog, box => box.Text == "Permitir pago con tarjeta (Comercia Payments)").Checked = true; string noMode = await save();
+        local.Text = "3"; CardBox(dialog).Checked = true; string noMode = await save();
         host.Text = "tpv.local"; string otherServer = await save();
-        Ui.Find<CheckBox>(dialog, box => box.Text == "Permitir pago con tarjeta (Comercia Payments)").Checked = false; host.Text = "tpv local"; string badServer = await save();
+        CardBox(dialog).Checked = false; host.Text = "tpv local"; string badServer = await save();
         dialog.Close();
         return new[] { badLocal, noMode, otherServer, badServer };
       });

@@ -130,7 +130,7 @@ namespace Microsoft.Web.WebView2.Core {
     readonly SynchronizationContext ui;
     ulong lastNavigation, openNavigation;
     string openRequest, pendingHeaders;
-    bool committed, pendingNavigation;
+    bool committed;
     internal string Source = "about:blank";
     public CoreWebView2Environment Environment { get; private set; }
     public CoreWebView2Settings Settings { get; private set; }
@@ -161,7 +161,7 @@ namespace Microsoft.Web.WebView2.Core {
     public async Task<string> CallDevToolsProtocolMethodAsync(string method, string parameters) { return DevToolsConnection.Json.Serialize(await Send(method, DevToolsConnection.Json.DeserializeObject(parameters))); }
     public void PostWebMessageAsJson(string json) { Post("Runtime.evaluate", new { expression = "window.chrome&&window.chrome.webview&&window.chrome.webview.receive(" + json + ")" }); }
     /// <summary>The request's headers go with the next top-level request, the one this navigation makes.</summary>
-    public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest request) { pendingHeaders = request.Headers; pendingNavigation = true; Post("Page.navigate", new { url = request.Uri }); }
+    public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest request) { pendingHeaders = request.Headers ?? ""; Post("Page.navigate", new { url = request.Uri }); }
     public async void NavigateToString(string html) {
       ulong id = ++lastNavigation; Cancel();
       var starting = new CoreWebView2NavigationStartingEventArgs("about:blank", id); if (NavigationStarting != null) NavigationStarting(this, starting);
@@ -213,12 +213,12 @@ namespace Microsoft.Web.WebView2.Core {
       ulong id = redirect ? openNavigation : ++lastNavigation;
       var starting = new CoreWebView2NavigationStartingEventArgs((string)details["url"], id);
       if (NavigationStarting != null) NavigationStarting(this, starting);
-      if (starting.Cancel) { pendingNavigation = false; Post("Fetch.failRequest", new { requestId = request, errorReason = "Aborted" }); Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
+      if (starting.Cancel) { pendingHeaders = null; Post("Fetch.failRequest", new { requestId = request, errorReason = "Aborted" }); Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
       openNavigation = id; openRequest = network; committed = false;
       var headers = ((Dictionary<string, object>)details["headers"]).ToDictionary(item => item.Key, item => Convert.ToString(item.Value), StringComparer.OrdinalIgnoreCase);
-      if (pendingNavigation && pendingHeaders != null)
+      if (pendingHeaders != null)
         foreach (string line in pendingHeaders.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)) { int split = line.IndexOf(':'); if (split > 0) headers[line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim(); }
-      pendingNavigation = false;
+      pendingHeaders = null;
       Post("Fetch.continueRequest", new { requestId = request, headers = headers.Select(item => new { name = item.Key, value = item.Value }).ToArray() });
     }
   }
