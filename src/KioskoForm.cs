@@ -79,7 +79,7 @@ internal sealed class KioskoForm : Form {
     }
     private bool SetHost(string host) {
         if (!System.Text.RegularExpressions.Regex.IsMatch(host, "^[a-zA-Z0-9](?:[a-zA-Z0-9.-]{0,251}[a-zA-Z0-9])?$")) return false;
-        Uri value; if (!Uri.TryCreate("http://" + host + ":4406/kiosko/", UriKind.Absolute, out value) || value.Host != host.ToLowerInvariant()) return false;
+        Uri value; if (!Uri.TryCreate("https://" + host + ":4406/kiosko/", UriKind.Absolute, out value) || value.Host != host.ToLowerInvariant()) return false;
         origin = value; return true;
     }
     private async void Navigate(bool reconnect = false) {
@@ -123,7 +123,7 @@ internal sealed class KioskoForm : Form {
             enter.Enabled=false;cancel.Enabled=false;server.Enabled=false;status.Text=T("Comprobando usuario…");
             string address=server.Text.Trim(),user=employee.Text.Trim(),secret=password.Text;password.Clear();
             try { bool result = await Task.Run(()=> {
-                    HttpWebRequest request=(HttpWebRequest)WebRequest.Create("http://"+address+":4406/kiosko/admin-auth.php?lang="+settings.Language);
+                    HttpWebRequest request=(HttpWebRequest)WebRequest.Create("https://"+address+":4406/kiosko/admin-auth.php?lang="+settings.Language);
                     request.Method="POST";request.AllowAutoRedirect=false;request.Timeout=10000;request.ReadWriteTimeout=10000;request.Proxy=null;request.ContentType="application/x-www-form-urlencoded";
                     byte[] body=Encoding.UTF8.GetBytes("employee="+Uri.EscapeDataString(user)+"&password="+Uri.EscapeDataString(secret)+"&purpose="+purpose);
                     request.ContentLength=body.Length; using(var stream=request.GetRequestStream()) stream.Write(body,0,body.Length);
@@ -223,7 +223,7 @@ internal sealed class KioskoForm : Form {
     private Task<string> RegisterDevice(string server,bool counter,bool card,string mode) {
         string grant=configurationGrant,id=settings.Id,language=settings.Language;
         return Task.Run(delegate {
-            HttpWebRequest request=(HttpWebRequest)WebRequest.Create("http://"+server+":4406/kiosko/admin-config.php?lang="+language);
+            HttpWebRequest request=(HttpWebRequest)WebRequest.Create("https://"+server+":4406/kiosko/admin-config.php?lang="+language);
             request.Method="POST";request.AllowAutoRedirect=false;request.Proxy=null;request.Timeout=10000;request.ReadWriteTimeout=10000;request.ContentType="application/x-www-form-urlencoded";
             byte[] body=Encoding.UTF8.GetBytes("grant="+Uri.EscapeDataString(grant)+"&id="+id+"&counter="+(counter?"1":"0")+"&card="+(card?"1":"0")+"&mode="+Uri.EscapeDataString(mode));
             request.ContentLength=body.Length;using(Stream stream=request.GetRequestStream())stream.Write(body,0,body.Length);
@@ -249,7 +249,7 @@ internal sealed class KioskoForm : Form {
     }
     private async Task ReadCloudConfiguration(string server) {
         string grant=configurationGrant;
-        Dictionary<string,object> data=await Task.Run(delegate { return JsonRequest("http://"+server+":4406/kiosko/admin-cloud.php",new CookieContainer(),"grant="+Uri.EscapeDataString(grant),"application/x-www-form-urlencoded",15000); });
+        Dictionary<string,object> data=await Task.Run(delegate { return JsonRequest("https://"+server+":4406/kiosko/admin-cloud.php",new CookieContainer(),"grant="+Uri.EscapeDataString(grant),"application/x-www-form-urlencoded",15000); });
         string password=Convert.ToString(data["password"]);if(password.Length==0)throw new InvalidOperationException();settings.CloudPassword=Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password),null,DataProtectionScope.CurrentUser));
         settings.CloudUser=Convert.ToString(data["user"]);settings.CloudNif=Convert.ToString(data["nif"]);settings.CloudLocal=Convert.ToString(data["local"]);
     }

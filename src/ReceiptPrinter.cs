@@ -48,7 +48,7 @@ static class ReceiptPrinter {
       // Fails on a navigation error, or after 15 s without completion.
       if (await Task.WhenAny(loaded.Task, Task.Delay(15000)) != loaded.Task || !await loaded.Task) throw new InvalidOperationException("Receipt render failed");
       // Waits for images to decode so the measured height includes them.
-      await view.CoreWebView2.ExecuteScriptAsync("Promise.all(Array.from(document.images).map(i=>i.decode()))");
+      await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(new { expression = "Promise.all(Array.from(document.images).map(i=>i.decode()))", awaitPromise = true }));
       // Receipt bottom plus 24 px of trailing space, sent back as a JSON number.
       string size = await view.CoreWebView2.ExecuteScriptAsync("Math.ceil(document.getElementById('local-receipt').getBoundingClientRect().bottom)+24");
       int height = int.Parse(size);
@@ -56,7 +56,7 @@ static class ReceiptPrinter {
       if (height < 1 || height > 30000) throw new InvalidOperationException("Receipt size invalid");
       view.Height = height;
       // Two animation frames let the resize lay out and paint before capture.
-      await view.CoreWebView2.ExecuteScriptAsync("new Promise(resolve=>requestAnimationFrame(()=>requestAnimationFrame(resolve)))");
+      await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(new { expression = "new Promise(resolve=>requestAnimationFrame(()=>requestAnimationFrame(resolve)))", awaitPromise = true }));
       // scale 2 captures at twice the CSS pixel density, for sharper thermal output.
       string commands = serializer.Serialize(new { format = "png", fromSurface = true, clip = new { x = 0, y = 0, width = view.Width, height = height, scale = 2 } });
       string result = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", commands);

@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the shop's TPV server (with its card terminal) and for the cloud kiosk service.
 
-Both listen on 127.0.0.1 only: the TPV server on port 4406 (the kiosk fixes that port), the cloud
-service on the port given by --cloud-port (the kiosk finds it through kiosko.ini's cloud_url).
+Both listen on 127.0.0.1 only: the TPV server on port 4406 over https (the kiosk fixes that port; its
+certificate is tpv-cert.pem and tpv-key.pem beside this file, made by services.sh), the cloud service on
+the port given by --cloud-port (the kiosk finds it through kiosko.ini's cloud_url).
 Staff, the cloud account, the card payment modes, the terminal's limit and the products come from
 tpv-data.json beside this file; registered devices are kept in tpv-devices.json beside it, so that a
 saved kiosk configuration outlives a restart. Standard library only."""
-import argparse, base64, hashlib, hmac, html, json, os, re, secrets, threading, time, uuid
+import argparse, base64, hashlib, hmac, html, json, os, re, secrets, ssl, threading, time, uuid
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
@@ -299,9 +300,12 @@ def main():
     parser.add_argument("--cloud-port", type=int, default=4480)
     arguments = parser.parse_args()
     servers = [ThreadingHTTPServer(("127.0.0.1", 4406), TpvHandler), ThreadingHTTPServer(("127.0.0.1", arguments.cloud_port), CloudHandler)]
+    tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    tls.load_cert_chain(os.path.join(HERE, "tpv-cert.pem"), os.path.join(HERE, "tpv-key.pem"))
+    servers[0].socket = tls.wrap_socket(servers[0].socket, server_side=True)
     for server in servers[1:]:
         threading.Thread(target=server.serve_forever, daemon=True).start()
-    print("TPV server on 127.0.0.1:4406, cloud service on 127.0.0.1:%d" % arguments.cloud_port, flush=True)
+    print("TPV server on https://127.0.0.1:4406, cloud service on 127.0.0.1:%d" % arguments.cloud_port, flush=True)
     servers[0].serve_forever()
 
 
