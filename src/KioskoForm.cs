@@ -277,12 +277,12 @@ internal sealed class KioskoForm : Form {
         }
         if(settings.PayByCard && string.IsNullOrEmpty(settings.ConnectorKey)) throw new InvalidOperationException();
         if(!string.IsNullOrEmpty(settings.ConnectorKey)) {
-            string user=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.CloudPassword),null,DataProtectionScope.CurrentUser));
+            string password=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.CloudPassword),null,DataProtectionScope.CurrentUser));
             string connector=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(settings.ConnectorKey),null,DataProtectionScope.CurrentUser));
-            string registration=new JavaScriptSerializer().Serialize(new{csrf=Convert.ToString(session["csrf"]),user=settings.CloudUser,password=user,id=settings.Id,connector=connector,mode=settings.CardPaymentMode,card=settings.PayByCard});
+            string registration=new JavaScriptSerializer().Serialize(new{csrf=Convert.ToString(session["csrf"]),user=settings.CloudUser,password=password,id=settings.Id,connector=connector,mode=settings.CardPaymentMode,card=settings.PayByCard});
             Dictionary<string,object> result=await Task.Run(delegate { return JsonRequest(settings.CloudUrl+"api.php?action=connector-register",cookies,registration); });
             if(!result.ContainsKey("browserBinding")) throw new InvalidOperationException();
-            browserBinding=Convert.ToString(result["browserBinding"]);user=null;connector=null;registration=null;
+            browserBinding=Convert.ToString(result["browserBinding"]);password=null;connector=null;registration=null;
         }
         // WebView2 needs its own copy of the cookie. Replace only this kiosko cookie.
         var existingCookies=await manager.GetCookiesAsync(settings.CloudUrl);
@@ -322,9 +322,9 @@ internal sealed class KioskoForm : Form {
             // One marker per saved receipt prevents printing the same copy twice.
             string directory=Path.Combine(folder,"receipts");Directory.CreateDirectory(directory);string marker=Path.Combine(directory,"cloud-"+key+".txt");
             string state=File.Exists(marker)?File.ReadAllText(marker):"";if(state=="printed"){ok=true;return;}
-            bool Retry=message.ContainsKey("retry")&&(bool)message["retry"];
+            bool retry=message.ContainsKey("retry")&&(bool)message["retry"];
             // Do not silently print a second copy after an interrupted attempt; only an explicit retry may reprint.
-            if(state=="started" && !Retry)throw new InvalidOperationException(T("La impresión anterior debe comprobarse antes de reimprimir."));
+            if(state=="started" && !retry)throw new InvalidOperationException(T("La impresión anterior debe comprobarse antes de reimprimir."));
             using(Bitmap bitmap=await ReceiptPrinter.Render(browser.CoreWebView2,this,settings.PaperWidth))
             {
                 File.WriteAllText(marker,"started");
