@@ -42,7 +42,7 @@ internal sealed class KioskoForm : Form {
         Font = new Font("Segoe UI", 10); Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); Text = "CydeVex";
         WindowState = FormWindowState.Maximized; FormBorderStyle = FormBorderStyle.None; KeyPreview = true;
         browser.Dock = DockStyle.Fill; Controls.Add(browser);
-        error.Dock = DockStyle.Fill; error.BackColor = Color.FromArgb(247,246,240); error.Visible = false;
+        error.Dock = DockStyle.Fill; error.BackColor = SysafenStyle.Light; error.Visible = false;
         errorText.Dock = DockStyle.Top; errorText.Height = 200; errorText.TextAlign = ContentAlignment.MiddleCenter; errorText.Font = new Font("Segoe UI",22);
         Button retry = new Button(){Text=T("Reintentar"),Dock=DockStyle.Top,Height=70}; retry.Click += delegate { Navigate(); };
         Button configureError = new Button(){Text=T("Configurar servidor"),Dock=DockStyle.Top,Height=70}; configureError.Click += delegate { Configure(); };
@@ -78,7 +78,7 @@ internal sealed class KioskoForm : Form {
         Uri result, cloud = new Uri(settings.CloudUrl); return Uri.TryCreate(url, UriKind.Absolute, out result) && result.Scheme == cloud.Scheme && result.Host == cloud.Host && result.Port == cloud.Port && result.AbsolutePath.StartsWith(cloud.AbsolutePath, StringComparison.Ordinal);
     }
     private bool SetHost(string host) {
-        if (!System.Text.RegularExpressions.Regex.IsMatch(host, "^[a-zA-Z0-9](?:[a-zA-Z0-9.-]{0,251}[a-zA-Z0-9])?$")) return false;
+        if (!Regex.IsMatch(host, "^[a-zA-Z0-9](?:[a-zA-Z0-9.-]{0,251}[a-zA-Z0-9])?$")) return false;
         Uri value; if (!Uri.TryCreate("https://" + host + ":4406/kiosko/", UriKind.Absolute, out value) || value.Host != host.ToLowerInvariant()) return false;
         origin = value; return true;
     }
@@ -88,9 +88,9 @@ internal sealed class KioskoForm : Form {
         try { browser.CoreWebView2.Stop(); await ConnectCloud(reconnect); }
         catch(Exception error){ ShowError(CloudAccessError(error)); return; }
         finally { connectingCloud=false; }
-        error.Visible=false; CoreWebView2Environment environment=browser.CoreWebView2.Environment;
+        error.Visible=false;
         string headers=(browserBinding.Length>0?"X-Kiosko-Binding: "+browserBinding+"\r\n":"")+"Cache-Control: no-cache, no-store\r\nX-Kiosko-Texts: "+settings.TextHeader()+"\r\nX-Kiosko-Print-Mode: "+settings.PrintMode+"\r\nX-Kiosko-Counter: "+(settings.PayAtCounter?"1":"0")+"\r\n";
-        var request = environment.CreateWebResourceRequest(CloudNavigationUrl(),"GET",null,headers);
+        var request = browser.CoreWebView2.Environment.CreateWebResourceRequest(CloudNavigationUrl(),"GET",null,headers);
         browser.CoreWebView2.NavigateWithWebResourceRequest(request);
     }
     private bool IgnoreNavigationCompletion(ulong id,bool success,CoreWebView2WebErrorStatus status) {
@@ -113,7 +113,6 @@ internal sealed class KioskoForm : Form {
         if(authentication!=null){adminCanExit=true;return authentication(purpose);}
         TaskCompletionSource<bool>completion=new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);bool authorized=false;
         Form dialog=new Form(){Text=T("Acceso de usuario Sysafen"),Size=new Size(520,380),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false};
-        Label title=new Label();title.Text=T("Servidor · Número de usuario · Contraseña");title.Left=25;title.Top=20;title.Width=450;
         TextBox server=new TextBox(){Left=25,Top=55,Width=450,ReadOnly=origin!=null||requestedServer!=null,Text=requestedServer??(origin==null?settings.Server:origin.Host)};
         TextBox employee=new TextBox(){Left=25,Top=95,Width=450}; TextBox password=new TextBox(){Left=25,Top=135,Width=450,UseSystemPasswordChar=true};
         Label status=new Label(){Left=25,Top=180,Width=450,Height=55}; Button enter=new Button(){Text=T("Acceder"),Left=25,Top=245,Width=215,Height=50};
@@ -188,7 +187,7 @@ internal sealed class KioskoForm : Form {
             Button save=new Button{Text=T("Guardar y conectar"),Left=25,Top=400,Width=480,Height=55};
             ComboBox printMode=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};printMode.Items.AddRange(new object[]{T("Imprimir siempre"),T("Preguntar al cliente"),T("No imprimir")});printMode.SelectedIndex=settings.PrintMode=="always"?0:(settings.PrintMode=="never"?2:1);
             TextBox[] cloudFields={new TextBox{Text=settings.CloudUser,MaxLength=254,ReadOnly=true},new TextBox{Text=settings.CloudNif,MaxLength=15,ReadOnly=true},new TextBox{Text=settings.CloudLocal,MaxLength=3,ReadOnly=true}};
-            TextBox[] customTexts=new TextBox[6];for(int index=0;index<6;index++)customTexts[index]=new TextBox{Text=settings.CustomTexts[index],MaxLength=120};
+            TextBox[] customTexts=new TextBox[settings.CustomTexts.Length];for(int index=0;index<customTexts.Length;index++)customTexts[index]=new TextBox{Text=settings.CustomTexts[index],MaxLength=120};
             bool saving=false;
             dialog.FormClosing+=delegate(object sender, FormClosingEventArgs e){if(saving)e.Cancel=true;};
             save.Click += async delegate {
@@ -206,7 +205,7 @@ internal sealed class KioskoForm : Form {
                 string registeredDeviceToken=await RegisterDevice(host.Text.Trim(),counter.Checked,card.Checked,card.Checked?((PaymentMode)modes.SelectedItem).Id:"");
                 Directory.CreateDirectory(folder); settings.DeviceToken=registeredDeviceToken;
                 settings.Server=origin.Host; settings.PayAtCounter=counter.Checked; settings.PayByCard=card.Checked; settings.CardPaymentMode=card.Checked?((PaymentMode)modes.SelectedItem).Id:""; settings.Language=language.SelectedIndex==1?"en":"es"; settings.Printer=printers.SelectedIndex>0?(string)printers.SelectedItem:"";settings.PaperWidth=paper.SelectedIndex==1?58:80;settings.PrintMode=printMode.SelectedIndex==0?"always":(printMode.SelectedIndex==2?"never":"ask");
-                for(int index=0;index<6;index++) settings.CustomTexts[index]=customTexts[index].Text.Trim();
+                for(int index=0;index<customTexts.Length;index++) settings.CustomTexts[index]=customTexts[index].Text.Trim();
                 settings.CloudUser=cloudFields[0].Text.Trim(); settings.CloudNif=cloudFields[1].Text.Trim(); settings.CloudLocal=localId.ToString(); settings.Save(); RefreshLanguage(this); saving=false; dialog.DialogResult=DialogResult.OK; }
                 catch(Exception) { origin=old;
 
@@ -255,9 +254,9 @@ internal sealed class KioskoForm : Form {
     }
     private async Task ConnectCloud(bool reconnect=false) {
         CoreWebView2CookieManager manager=browser.CoreWebView2.CookieManager;browserBinding="";
-        System.Net.CookieContainer cookies=new System.Net.CookieContainer();
+        CookieContainer cookies=new CookieContainer();
         foreach(CoreWebView2Cookie cookie in await manager.GetCookiesAsync(settings.CloudUrl)) {
-            if(cookie.Name=="cydevex_cloud" && cookie.Path=="/cloud/kiosko/" && cookie.Domain.TrimStart('.')==new Uri(settings.CloudUrl).Host){Cookie netCookie=new Cookie(cookie.Name,cookie.Value,cookie.Path){Secure=cookie.IsSecure,HttpOnly=cookie.IsHttpOnly};cookies.Add(new Uri(settings.CloudUrl),netCookie);}
+            if(cookie.Name=="cydevex_cloud" && cookie.Path=="/cloud/kiosko/" && cookie.Domain.TrimStart('.')==new Uri(settings.CloudUrl).Host)cookies.Add(new Uri(settings.CloudUrl),new Cookie(cookie.Name,cookie.Value,cookie.Path){Secure=cookie.IsSecure,HttpOnly=cookie.IsHttpOnly});
         }
         Dictionary<string,object> session=await Task.Run(delegate { return JsonRequest(settings.CloudUrl+"api.php?action=session",cookies,null); });
         bool authenticated=session.ContainsKey("authenticated")&&(bool)session["authenticated"];
@@ -285,8 +284,7 @@ internal sealed class KioskoForm : Form {
             browserBinding=Convert.ToString(result["browserBinding"]);password=null;connector=null;registration=null;
         }
         // WebView2 needs its own copy of the cookie. Replace only this kiosko cookie.
-        var existingCookies=await manager.GetCookiesAsync(settings.CloudUrl);
-        foreach(CoreWebView2Cookie current in existingCookies) if(current.Name=="cydevex_cloud")manager.DeleteCookie(current);
+        foreach(CoreWebView2Cookie current in await manager.GetCookiesAsync(settings.CloudUrl)) if(current.Name=="cydevex_cloud")manager.DeleteCookie(current);
         foreach(Cookie current in cookies.GetCookies(new Uri(settings.CloudUrl))) if(current.Name=="cydevex_cloud"){CoreWebView2Cookie webCookie=manager.CreateCookie(current.Name,current.Value,current.Domain,current.Path);webCookie.IsSecure=true;webCookie.IsHttpOnly=true;manager.AddOrUpdateCookie(webCookie);} 
         // Verify before navigation.
         Cookie expected=cookies.GetCookies(new Uri(settings.CloudUrl))["cydevex_cloud"];bool synchronized=false;
