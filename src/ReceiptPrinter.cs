@@ -50,22 +50,21 @@ static class ReceiptPrinter {
       // Waits for images to decode so the measured height includes them.
       await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(new { expression = "Promise.all(Array.from(document.images).map(i=>i.decode()))", awaitPromise = true }));
       // Receipt bottom plus 24 px of trailing space, sent back as a JSON number.
-      string size = await view.CoreWebView2.ExecuteScriptAsync("Math.ceil(document.getElementById('local-receipt').getBoundingClientRect().bottom)+24");
-      int height = int.Parse(size);
+      int height = int.Parse(await view.CoreWebView2.ExecuteScriptAsync("Math.ceil(document.getElementById('local-receipt').getBoundingClientRect().bottom)+24"));
       // Caps absurd heights before the view is resized and captured.
       if (height < 1 || height > 30000) throw new InvalidOperationException("Receipt size invalid");
       view.Height = height;
       // Two animation frames let the resize lay out and paint before capture.
       await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", serializer.Serialize(new { expression = "new Promise(resolve=>requestAnimationFrame(()=>requestAnimationFrame(resolve)))", awaitPromise = true }));
       // scale 2 captures at twice the CSS pixel density, for sharper thermal output.
-      string commands = serializer.Serialize(new { format = "png", fromSurface = true, clip = new { x = 0, y = 0, width = view.Width, height = height, scale = 2 } });
-      string result = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", commands);
+      string parameters = serializer.Serialize(new { format = "png", fromSurface = true, clip = new { x = 0, y = 0, width = view.Width, height = height, scale = 2 } });
+      string result = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", parameters);
       var payload = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(result);
       using (System.IO.MemoryStream stream = new System.IO.MemoryStream(Convert.FromBase64String((string)payload["data"])))
       using (Image image = Image.FromStream(stream)) return new Bitmap(image);
     } finally {
       owner.Controls.Remove(view);
-      if (view != null) view.Dispose();
+      view.Dispose();
     }
   }
 
@@ -76,10 +75,10 @@ static class ReceiptPrinter {
   internal static SizeF DeviceArea(Graphics graphics) {
     IntPtr dc = graphics.GetHdc();
     try {
-      int width = GetDeviceCaps(dc, 88), height = GetDeviceCaps(dc, 90);
-      int offsetWidth = GetDeviceCaps(dc, 8), offsetHeight = GetDeviceCaps(dc, 10);
-      if (width <= 0 || height <= 0 || offsetWidth <= 0 || offsetHeight <= 0) throw new InvalidOperationException("Printer drawable area unavailable");
-      return new SizeF(offsetWidth * 100f / width, offsetHeight * 100f / height);
+      int horizontalDpi = GetDeviceCaps(dc, 88), verticalDpi = GetDeviceCaps(dc, 90);
+      int pixelWidth = GetDeviceCaps(dc, 8), pixelHeight = GetDeviceCaps(dc, 10);
+      if (horizontalDpi <= 0 || verticalDpi <= 0 || pixelWidth <= 0 || pixelHeight <= 0) throw new InvalidOperationException("Printer drawable area unavailable");
+      return new SizeF(pixelWidth * 100f / horizontalDpi, pixelHeight * 100f / verticalDpi);
     } finally { graphics.ReleaseHdc(dc); }
   }
   internal static RectangleF PrintArea(RectangleF printable, float paperWidth, float targetWidth) {
