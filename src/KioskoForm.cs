@@ -42,7 +42,7 @@ internal sealed class KioskoForm : Form {
         Font = new Font("Segoe UI", 10); Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); Text = "CydeVex";
         WindowState = FormWindowState.Maximized; FormBorderStyle = FormBorderStyle.None; KeyPreview = true;
         browser.Dock = DockStyle.Fill; Controls.Add(browser);
-        error.Dock = DockStyle.Fill; error.BackColor = SysafenStyle.Light; error.Visible = false;
+        error.Dock = DockStyle.Fill; error.Visible = false;
         errorText.Dock = DockStyle.Top; errorText.Height = 200; errorText.TextAlign = ContentAlignment.MiddleCenter; errorText.Font = new Font("Segoe UI",22);
         Button retry = new Button(){Text=T("Reintentar"),Dock=DockStyle.Top,Height=70}; retry.Click += delegate { Navigate(); };
         Button configureError = new Button(){Text=T("Configurar servidor"),Dock=DockStyle.Top,Height=70}; configureError.Click += delegate { Configure(); };
